@@ -83,6 +83,7 @@ namespace ImlxCioConverterClient
 			int pos = argList.IndexOf("-p");
 			if (pos > -1) {
 				pipeMode = true;
+				animationMode = false;
 				argList.RemoveAt(pos);
 			}
 
@@ -91,6 +92,14 @@ namespace ImlxCioConverterClient
 			if (pos > -1) {
 				argList.RemoveAt(pos);
 				type = argList[pos];
+				argList.RemoveAt(pos);
+			}
+
+			pos = argList.IndexOf("-a");
+			if (pos > -1) {
+				animationMode = true;
+				argList.RemoveAt(pos);
+				animationStr = argList[pos];
 				argList.RemoveAt(pos);
 			}
 
@@ -115,7 +124,9 @@ namespace ImlxCioConverterClient
 			// Derives the animation side-file name by mapping both input extensions to ".cio"
 			// first, so one final replace covers both, e.g. "sample/online.xml" becomes
 			// "sample/online.cio" and then "sample/online.anime.xml".
-			animationStr = inputFile.Replace(".xml", ".cio").Replace(".imlx", ".cio").Replace(".cio", ".anime.xml");
+			if (animationStr == string.Empty) {
+				animationStr = inputFile.Replace(".xml", ".cio").Replace(".imlx", ".cio").Replace(".cio", ".anime.xml");
+			}
 			// Same mapping for the user-dictionary side file, e.g. "doc.imlx" becomes
 			// "doc.dic.xml".
 			imgStr = inputFile.Replace(".xml", ".cio").Replace(".imlx", ".cio").Replace(".cio", ".dic.xml");
@@ -241,7 +252,9 @@ namespace ImlxCioConverterClient
 						}
 						inputStr = resultXmlStr;
 
-						File.WriteAllText(imgStr, inputXmlDocHeader + Environment.NewLine + userDicStr);
+						if (!pipeMode) {
+							File.WriteAllText(imgStr, inputXmlDocHeader + Environment.NewLine + userDicStr);
+						}
 
 						if (animationMode) {
 							// Animations are moved into resultStr here and written to the
@@ -271,7 +284,9 @@ namespace ImlxCioConverterClient
 						resultXmlStr = outputWithImages;
 
 						inputXmlDocHeader = "<?xml version=\"1.0\" encoding=\"utf-8\"?>";
-						File.WriteAllText(animationStr, inputXmlDocHeader + Environment.NewLine + resultStr);
+						if (animationMode) {
+							File.WriteAllText(animationStr, inputXmlDocHeader + Environment.NewLine + resultStr);
+						}
 					}
 				}
 				catch (Exception e) {

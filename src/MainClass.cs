@@ -53,6 +53,7 @@ namespace ImlxCioConverterClient
 
 		public static void Main(string[] args)
 		{
+			Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
 			List<string> argList = new List<string>(args);
 
 			bool pipeMode = false;

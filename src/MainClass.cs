@@ -90,14 +90,14 @@ namespace ImlxCioConverterClient
 
 			// The value follows "-t", so once the flag is removed it sits at the same index.
 			pos = argList.IndexOf("-t");
-			if (pos > -1) {
+			if (pos > -1 && pos + 1 < argList.Count) {
 				argList.RemoveAt(pos);
 				type = argList[pos];
 				argList.RemoveAt(pos);
 			}
 
 			pos = argList.IndexOf("-a");
-			if (pos > -1) {
+			if (pos > -1 && pos + 1 < argList.Count) {
 				animationMode = true;
 				argList.RemoveAt(pos);
 				animationStr = argList[pos];
@@ -148,6 +148,7 @@ namespace ImlxCioConverterClient
 
 			if (argList.Count > 0) {
 				Console.WriteLine("Params Error, unused params remaind {0}", string.Join(" ", argList));
+				error = true;
 			}
 
 			if (pipeMode) {
@@ -180,15 +181,17 @@ namespace ImlxCioConverterClient
 			}
 
 			string inputStr = r.ReadToEnd();
+			r.Close();
 			string resultXmlStr = null;
 
 			// The first read uses the reader's default decoding, so a Shift_JIS file is read again
 			// with the right encoding. Only files can be reread; standard input has already been
 			// consumed.
-			if ((!pipeMode) && (inputStr.Contains("encoding=\"shift_jis\""))) {
+			if ((!pipeMode) && (inputStr.Contains("encoding=\"shift_jis\"", StringComparison.OrdinalIgnoreCase))) {
 				// reload as shift_jis
 				r = new StreamReader(inputFile, System.Text.Encoding.GetEncoding("Shift_JIS"));
 				inputStr = r.ReadToEnd();
+				r.Close();
 			}
 
 			string outputFile = string.Empty;
@@ -245,15 +248,16 @@ namespace ImlxCioConverterClient
 
 						string userDicStr;
 						// The user dictionary is split off before anything else so that the later
-						// steps and the conversion only see the document body.
+						// steps and the conversion only see the document body; in pipe mode, with no side
+						// file to hold it, it stays in the document.
 						result = Converter.SplitUserDic(inputStr, out resultXmlStr, out userDicStr, debugMode);
 						if (!result.IsOK) {
 							Console.WriteLine(result.Message);
 							Environment.Exit(1);
 						}
-						inputStr = resultXmlStr;
 
 						if (!pipeMode) {
+							inputStr = resultXmlStr;
 							File.WriteAllText(imgStr, inputXmlDocHeader + Environment.NewLine + userDicStr);
 						}
 

@@ -101,9 +101,9 @@ namespace ImlxCioConverterClient.Tests
 		public void PipeModeConvertsDocumentsWithoutSideFiles()
 		{
 			var online = Run(Doc, "-p", "-t", "imlx");
-			Assert.StartsWith(Header + "<InftyOnlineDocument><Page><Line>Text " + Formula, online.Out);
+			Assert.StartsWith(Header + "<InftyOnlineDocument><UserDic><Word>ab</Word></UserDic><Page><Line>Text " + Formula, online.Out);
 			var offline = Run(online.Out, "-p", "-t", "cio");
-			Assert.StartsWith(Header + "<InftyDocument><Page><Line>Text <mblock>{x+10}_n^2</mblock>", offline.Out);
+			Assert.StartsWith(Header + "<InftyDocument><UserDic><Word>ab</Word></UserDic><Page><Line>Text <mblock>{x+10}_n^2</mblock>", offline.Out);
 			Assert.Single(Directory.GetFiles(dir));
 		}
 
@@ -132,9 +132,11 @@ namespace ImlxCioConverterClient.Tests
 		public void ShiftJisInputIsReread()
 		{
 			Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
-			File.WriteAllText(Path.Combine(dir, "sj.imlx"), "<?xml version=\"1.0\" encoding=\"shift_jis\"?><InftyDocument><Line>日本語 <mblock>x^2</mblock></Line></InftyDocument>", Encoding.GetEncoding("Shift_JIS"));
-			Assert.Equal(0, Run(null, "sj.imlx").Code);
-			Assert.Equal(Header + "<InftyOnlineDocument><Line>日本語 <math><msup><mi>x</mi><mn>2</mn></msup></math></Line></InftyOnlineDocument>", Read("sj.xml"));
+			foreach (string name in new[] { "shift_jis", "Shift_JIS" }) {
+				File.WriteAllText(Path.Combine(dir, name + ".imlx"), "<?xml version=\"1.0\" encoding=\"" + name + "\"?><InftyDocument><Line>日本語 <mblock>x^2</mblock></Line></InftyDocument>", Encoding.GetEncoding("Shift_JIS"));
+				Assert.Equal(0, Run(null, name + ".imlx").Code);
+				Assert.Equal(Header + "<InftyOnlineDocument><Line>日本語 <math><msup><mi>x</mi><mn>2</mn></msup></math></Line></InftyOnlineDocument>", Read(name + ".xml"));
+			}
 		}
 
 		[Theory]

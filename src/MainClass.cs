@@ -63,10 +63,10 @@ namespace ImlxCioConverterClient
 			bool debugMode = false;
 
 			bool animationMode = true;
-			string animationStr = string.Empty;
-			bool imgMode = false;
-			string imgStr = string.Empty;
-			string resultStr = string.Empty;
+			string animationFile = string.Empty;
+			bool userDicMode = false;
+			string userDicFile = string.Empty;
+			string animationsStr = string.Empty;
 
 			if (args.Length < 1) {
 				ShowUsage();
@@ -100,7 +100,7 @@ namespace ImlxCioConverterClient
 			if (pos > -1 && pos + 1 < argList.Count) {
 				animationMode = true;
 				argList.RemoveAt(pos);
-				animationStr = argList[pos];
+				animationFile = argList[pos];
 				argList.RemoveAt(pos);
 			}
 
@@ -125,12 +125,12 @@ namespace ImlxCioConverterClient
 			// Derives the animation side-file name by mapping both input extensions to ".cio"
 			// first, so one final replace covers both, e.g. "sample/online.xml" becomes
 			// "sample/online.cio" and then "sample/online.anime.xml".
-			if (animationStr == string.Empty) {
-				animationStr = inputFile.Replace(".xml", ".cio").Replace(".imlx", ".cio").Replace(".cio", ".anime.xml");
+			if (animationFile == string.Empty) {
+				animationFile = inputFile.Replace(".xml", ".cio").Replace(".imlx", ".cio").Replace(".cio", ".anime.xml");
 			}
 			// Same mapping for the user-dictionary side file, e.g. "doc.imlx" becomes
 			// "doc.dic.xml".
-			imgStr = inputFile.Replace(".xml", ".cio").Replace(".imlx", ".cio").Replace(".cio", ".dic.xml");
+			userDicFile = inputFile.Replace(".xml", ".cio").Replace(".imlx", ".cio").Replace(".cio", ".dic.xml");
 
 
 
@@ -241,7 +241,7 @@ namespace ImlxCioConverterClient
 						resultXmlStr = MblockToMathml.convert(inputStr);
 					}
 					else {
-						imgMode = true;
+						userDicMode = true;
 
 
 						Result result;
@@ -258,13 +258,13 @@ namespace ImlxCioConverterClient
 
 						if (!pipeMode) {
 							inputStr = resultXmlStr;
-							File.WriteAllText(imgStr, inputXmlDocHeader + Environment.NewLine + userDicStr);
+							File.WriteAllText(userDicFile, inputXmlDocHeader + Environment.NewLine + userDicStr);
 						}
 
 						if (animationMode) {
-							// Animations are moved into resultStr here and written to the
+							// Animations are moved into animationsStr here and written to the
 							// animation side file after conversion.
-							inputStr = OfflineToOnline.splitAnimationsExt(inputStr, out resultStr);
+							inputStr = OfflineToOnline.splitAnimationsExt(inputStr, out animationsStr);
 						}
 
 						string inputWithoutImages;
@@ -290,7 +290,7 @@ namespace ImlxCioConverterClient
 
 						inputXmlDocHeader = "<?xml version=\"1.0\" encoding=\"utf-8\"?>";
 						if (animationMode) {
-							File.WriteAllText(animationStr, inputXmlDocHeader + Environment.NewLine + resultStr);
+							File.WriteAllText(animationFile, inputXmlDocHeader + Environment.NewLine + animationsStr);
 						}
 					}
 				}
@@ -308,26 +308,26 @@ namespace ImlxCioConverterClient
 					else {
 						// Side files are optional in this direction: each is merged only if it
 						// exists beside the input.
-						if (File.Exists(animationStr)) {
-							resultStr = File.ReadAllText(animationStr);
+						if (File.Exists(animationFile)) {
+							animationsStr = File.ReadAllText(animationFile);
 							animationMode = true;
 						}
 						else {
 							animationMode = false;
 						}
 
-						if (File.Exists(imgStr)) {
-							imgMode = true;
+						if (File.Exists(userDicFile)) {
+							userDicMode = true;
 
 
-							string imgData = File.ReadAllText(imgStr);
+							string userDicData = File.ReadAllText(userDicFile);
 							string resultWithImages = inputStr;
 							Result rt;
 
 
 							// The dictionary is merged back before animations and images are
 							// handled, which reverses the order of the offline-to-online path.
-							rt = Converter.IntegrateUserDic(resultWithImages, imgData, out inputStr, false);
+							rt = Converter.IntegrateUserDic(resultWithImages, userDicData, out inputStr, false);
 							if (!rt.IsOK) {
 								Console.WriteLine(rt.Message);
 								Environment.Exit(1);
@@ -335,7 +335,7 @@ namespace ImlxCioConverterClient
 						}
 
 						if (animationMode) {
-							inputStr = OnlineToOffline.integrateAnimationExt(inputStr, resultStr);
+							inputStr = OnlineToOffline.integrateAnimationExt(inputStr, animationsStr);
 						}
 
 						string inputWithoutImages;
@@ -345,7 +345,7 @@ namespace ImlxCioConverterClient
 						Result result;
 						// The animation text is passed to the converter as well as merged into the
 						// input above.
-						result = Converter.ConvertToOffline(inputWithoutImages, out resultXmlStr, false, resultStr, debugMode);
+						result = Converter.ConvertToOffline(inputWithoutImages, out resultXmlStr, false, animationsStr, debugMode);
 						if (!result.IsOK) {
 							Console.WriteLine(result.Message);
 							Environment.Exit(1);

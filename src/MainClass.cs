@@ -36,11 +36,9 @@ namespace ImlxCioConverterClient
 
 		public static void ShowVersion()
 		{
-			Assembly asm = Assembly.GetExecutingAssembly();
-			AssemblyName asmn = asm.GetName();
-			Version ver = asmn.Version;
+			AssemblyName asmn = Assembly.GetExecutingAssembly().GetName();
 			Console.WriteLine("ImlxCioConverter, Version {0}", ImlxCioConverter.Converter.Version());
-			Console.WriteLine("{0}, Version {1}", asmn.Name, ver);
+			Console.WriteLine("{0}, Version {1}", asmn.Name, asmn.Version);
 		}
 
 		public static void FileFormatError()
@@ -321,13 +319,12 @@ namespace ImlxCioConverterClient
 
 
 							string userDicData = File.ReadAllText(userDicFile);
-							string resultWithImages = inputStr;
 							Result rt;
 
 
 							// The dictionary is merged back before animations and images are
 							// handled, which reverses the order of the offline-to-online path.
-							rt = Converter.IntegrateUserDic(resultWithImages, userDicData, out inputStr, false);
+							rt = Converter.IntegrateUserDic(inputStr, userDicData, out inputStr, false);
 							if (!rt.IsOK) {
 								Console.WriteLine(rt.Message);
 								Environment.Exit(1);
